@@ -450,8 +450,10 @@ namespace EgHwProbeApp
                     {
                         try
                         {
-                            // The file is created empty up front. If that fails, the path is
+                            // The file is created empty up front, with any missing parent
+                            // folders as LogToFileAndETW creates them. If that fails, the path is
                             // cleared so the native probe does not try to log there.
+                            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logFilePath)));
                             File.CreateText(logFilePath).Close();
                         }
                         catch
