@@ -206,9 +206,12 @@ namespace EgHwProbeApp
                     }
                     else
                     {
-                        // Any argument that is not a switch is treated as the support level, and
-                        // the last one given wins.
-                        int.TryParse(args[argIndex], out supportLevel);
+                        // A numeric argument is the support level, and the last one given wins;
+                        // any other argument leaves the level as it was.
+                        if (int.TryParse(args[argIndex], out int level))
+                        {
+                            supportLevel = level;
+                        }
                     }
                 }
             }

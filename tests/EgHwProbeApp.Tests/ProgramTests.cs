@@ -27,6 +27,13 @@ namespace EgHwProbeApp.Tests
         }
 
         [Fact]
+        public void LastNumericArgumentIsTheSupportLevelAndOthersLeaveIt()
+        {
+            string output = Probe.Run(Probe.AppFolder(Probe.SignedWrapper), "30 20 foo -AllowLegacyGpuDeviceIDs", platformLevel: "20");
+            Assert.Contains("retval=1 : [Legacy EG .msi will Install] at SupportLevel=20", output);
+        }
+
+        [Fact]
         public void LogFileGetsProgramAndProbeLinesInNewFoldersAndEtwGetsTheMessages()
         {
             string folder = Probe.AppFolder(Probe.SignedWrapper);
