@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 
 using Microsoft.Win32;
 
@@ -42,7 +40,8 @@ namespace EgHwProbeApp.Tests
 
             Probe.Run(folder, "-LOGFILE " + log, etwTraceFile: trace);
 
-            string[] lines = File.ReadAllLines(log).Where(line => Regex.IsMatch(line, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d : ")).ToArray();
+            string[] lines = File.ReadAllLines(log);
+            Assert.All(lines, line => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d : EgHwProbe(App)? : \S", line));
             Assert.Contains(lines, line => line.EndsWith(" : EgHwProbeApp : [Probe Results as JSON]"));
             Assert.Contains(lines, line => line.Contains(" : EgHwProbe : platform=MTL"));
             Assert.Contains(lines, line => line.EndsWith(" : EgHwProbeApp : retval=1 : [Legacy EG .msi will Install] at SupportLevel=30"));
