@@ -26,15 +26,17 @@ namespace System.Management
             {
                 throw new ArgumentException(string.Format("Invalid query: {0}", _query));
             }
-            List<ManagementObject> instances = new List<ManagementObject>();
-            if (string.Equals(query.Groups[1].Value, "Win32_PnPEntity", StringComparison.OrdinalIgnoreCase))
+            // A Win32_PnPEntity instance here has only its Name.
+            string names = "";
+            if (string.Equals(query.Groups[1].Value, "Win32_PnPEntity", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(query.Groups[2].Value, "Name", StringComparison.OrdinalIgnoreCase))
             {
-                string names = Environment.GetEnvironmentVariable("WIN32_PNPENTITY_NAMES") ?? "";
-                instances.AddRange(names.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(name => new ManagementObject(name)));
+                names = Environment.GetEnvironmentVariable("WIN32_PNPENTITY_NAMES") ?? "";
             }
             string pattern = "^" + string.Concat(query.Groups[3].Value.Select(c => c == '%' ? ".*" : c == '_' ? "." : Regex.Escape(c.ToString()))) + "$";
-            return new ManagementObjectCollection(instances.Where(mo => string.Equals(query.Groups[2].Value, "Name", StringComparison.OrdinalIgnoreCase)
-                && Regex.IsMatch(mo.Name, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToList());
+            return new ManagementObjectCollection(names.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(name => Regex.IsMatch(name, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline))
+                .Select(name => new ManagementObject(name)).ToList());
         }
 
         public void Dispose()
@@ -68,21 +70,20 @@ namespace System.Management
 
     public class ManagementObject
     {
-        internal readonly string Name;
+        private readonly string _name;
 
         internal ManagementObject(string name)
         {
-            Name = name;
+            _name = name;
         }
 
-        // A Win32_PnPEntity instance here has only its Name.
         public object GetPropertyValue(string propertyName)
         {
             if (!string.Equals(propertyName, "Name", StringComparison.OrdinalIgnoreCase))
             {
                 throw new ArgumentException(string.Format("Not found: {0}", propertyName));
             }
-            return Name;
+            return _name;
         }
     }
 }

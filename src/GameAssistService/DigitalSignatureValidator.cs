@@ -40,16 +40,8 @@ namespace GameAssistService
             CertificateExtractionResult extraction = new CertificateExtractionResult();
             try
             {
-                X509Certificate2 certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-                extraction.CertificateInfo = new CertificateInfo
-                {
-                    Thumbprint = certificate.Thumbprint,
-                    Subject = certificate.Subject,
-                    Issuer = certificate.Issuer,
-                    SerialNumber = certificate.SerialNumber,
-                    NotBefore = certificate.NotBefore,
-                    NotAfter = certificate.NotAfter
-                };
+                X509Certificate certificate = X509Certificate.CreateFromSignedFile(path);
+                extraction.CertificateInfo = new CertificateInfo { Thumbprint = certificate.GetCertHashString() };
                 extraction.Result = CertificateResult.Success;
             }
             catch (Exception ex)
