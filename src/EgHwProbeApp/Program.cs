@@ -355,12 +355,12 @@ namespace EgHwProbeApp
                     // LIKE with a trailing % matches any device whose name starts with the
                     // component name. StartsWith repeats that test on each result before it is
                     // accepted.
-                    ManagementObjectSearcher palperson = new ManagementObjectSearcher(string.Format("Select * From Win32_PnPEntity where Name LIKE '{0}%'", "Intel(R) Game Assist Extension Component"));
-                    if (palperson != null)
+                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format("Select * From Win32_PnPEntity where Name LIKE '{0}%'", "Intel(R) Game Assist Extension Component"));
+                    if (searcher != null)
                     {
-                        using (palperson)
+                        using (searcher)
                         {
-                            ManagementObjectCollection collection = palperson.Get();
+                            ManagementObjectCollection collection = searcher.Get();
                             if (collection != null)
                             {
                                 using (collection)
