@@ -96,7 +96,7 @@ namespace EgHwProbeApp
                     {
                         if (ETW != null)
                         {
-                            ETW.WriteMessageEvent(msg.ToString(), level, 0);
+                            ETW.WriteMessageEvent(msg, level, 0);
                         }
                     }
                     catch
