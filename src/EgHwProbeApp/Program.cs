@@ -325,10 +325,7 @@ namespace EgHwProbeApp
         private static void OutputError(string msg)
         {
             Console.WriteLine(msg);
-            EventProvider ETW = new EventProvider(new Guid("{402955b8-0543-48f0-852d-c71c439bcf23}"));
-
             LogToFileAndETW(msg, 2);
-            ETW.Close();
         }
 
         private static readonly object _wmilock = new object();
